@@ -626,10 +626,10 @@ namespace Velritix.Ixrinor
             count = 0;
             for (int ii = 0; ii < nurbsCurve.Data.Knots.Count; ii++)
             {
-                Knot mid = nurbsCurve.Data.Knots[ii];
-                for (int k = 0; k < mid.Multiplicity; k++)
+                Knot knot = nurbsCurve.Data.Knots[ii];
+                for (int k = 0; k < knot.Multiplicity; k++)
                 {
-                    knots[count] = mid.Parameter;
+                    knots[count] = knot.Parameter;
                     count++;
                 }
             }
@@ -822,55 +822,55 @@ namespace Velritix.Ixrinor
             int uiMax = nurbsSurface.ControlPoints.GetUpperBound(0) + 1;
             int viMax = nurbsSurface.ControlPoints.GetUpperBound(1) + 1;
 
-            int num1 = 0;
-            int num2 = 0;
+            int pointIndex = 0;
+            int weightIndex = 0;
             for (int vi = 0; vi < viMax; vi++)
             {
                 for (int ui = 0; ui < uiMax; ui++)
                 {
                     ControlPoint controlPoint = nurbsSurface.ControlPoints[ui, vi];
-                    controlPoints[num1++] = controlPoint.Position.X;
-                    controlPoints[num1++] = controlPoint.Position.Y;
-                    controlPoints[num1++] = controlPoint.Position.Z;
-                    wts[num2++] = controlPoint.Weight;
+                    controlPoints[pointIndex++] = controlPoint.Position.X;
+                    controlPoints[pointIndex++] = controlPoint.Position.Y;
+                    controlPoints[pointIndex++] = controlPoint.Position.Z;
+                    wts[weightIndex++] = controlPoint.Weight;
                 }
             }
 
-            int num3 = 0;
-            for (int index = 0; index < nurbsSurface.DataU.Knots.Count; ++index)
+            int numUKnots = 0;
+            for (int ii = 0; ii < nurbsSurface.DataU.Knots.Count; ++ii)
             {
-                Knot knot = nurbsSurface.DataU.Knots[index];
-                num3 += knot.Multiplicity;
+                Knot knot = nurbsSurface.DataU.Knots[ii];
+                numUKnots += knot.Multiplicity;
             }
-            int num4 = 0;
-            for (int index = 0; index < nurbsSurface.DataV.Knots.Count; ++index)
+            int numVKnots = 0;
+            for (int ii = 0; ii < nurbsSurface.DataV.Knots.Count; ++ii)
             {
-                Knot knot = nurbsSurface.DataV.Knots[index];
-                num4 += knot.Multiplicity;
+                Knot knot = nurbsSurface.DataV.Knots[ii];
+                numVKnots += knot.Multiplicity;
             }
-            double[] uKnots = new double[num3];
-            int num5 = 0;
-            for (int index1 = 0; index1 < nurbsSurface.DataU.Knots.Count; ++index1)
+            double[] uKnots = new double[numUKnots];
+            int uKnotIndex = 0;
+            for (int ii = 0; ii < nurbsSurface.DataU.Knots.Count; ++ii)
             {
-                Knot knot = nurbsSurface.DataU.Knots[index1];
-                for (int index2 = 0; index2 < knot.Multiplicity; ++index2)
+                Knot knot = nurbsSurface.DataU.Knots[ii];
+                for (int k = 0; k < knot.Multiplicity; ++k)
                 {
-                    uKnots[num5] = knot.Parameter;
-                    ++num5;
+                    uKnots[uKnotIndex] = knot.Parameter;
+                    ++uKnotIndex;
                 }
             }
-            double[] vKnots = new double[num4];
-            int num6 = 0;
-            for (int index1 = 0; index1 < nurbsSurface.DataV.Knots.Count; ++index1)
+            double[] vKnots = new double[numVKnots];
+            int vKnotIndex = 0;
+            for (int ii = 0; ii < nurbsSurface.DataV.Knots.Count; ++ii)
             {
-                Knot knot = nurbsSurface.DataV.Knots[index1];
-                for (int index2 = 0; index2 < knot.Multiplicity; ++index2)
+                Knot knot = nurbsSurface.DataV.Knots[ii];
+                for (int k = 0; k < knot.Multiplicity; ++k)
                 {
-                    vKnots[num6] = knot.Parameter;
-                    ++num6;
+                    vKnots[vKnotIndex] = knot.Parameter;
+                    ++vKnotIndex;
                 }
             }
-            writeSurface(uiMax, viMax, nurbsSurface.DataU.Order, nurbsSurface.DataV.Order, num3, num4, nurbsSurface.IsRational, uKnots, vKnots, controlPoints, wts);
+            writeSurface(uiMax, viMax, nurbsSurface.DataU.Order, nurbsSurface.DataV.Order, numUKnots, numVKnots, nurbsSurface.IsRational, uKnots, vKnots, controlPoints, wts);
         }
 
         private static void DumpPlane(Plane plane)
