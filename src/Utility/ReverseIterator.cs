@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Collections;
 
 namespace Velritix.Ixrinor
@@ -18,8 +17,7 @@ namespace Velritix.Ixrinor
         public bool MoveNext()
         {
             current--;
-            var hasNext = enumerable.Count > current  && current < enumerable.Count && current > -1;
-            return hasNext;
+            return current > -1 && current < enumerable.Count;
         }
 
         public void Reset()

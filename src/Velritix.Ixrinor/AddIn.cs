@@ -17,7 +17,7 @@ using Point = SpaceClaim.Api.V5.Geometry.Point;
 
 namespace Velritix.Ixrinor
 {
-    public class AddIn : SpaceClaim.Api.V5.Extensibility.AddInBase, IExtensibility, IRibbonExtensibility, ICommandExtensibility
+    public class AddIn : AddInBase, IExtensibility, IRibbonExtensibility, ICommandExtensibility
     {
 
 #region COM
@@ -308,9 +308,7 @@ namespace Velritix.Ixrinor
 
         static bool IfType<T>(object obj) where T : class
         {
-            T t = obj as T;
-            if (t == null) return false;
-            return true;
+            return obj is T;
         }
 
         private static bool Export(string filePath)
@@ -436,13 +434,11 @@ namespace Velritix.Ixrinor
 
                 if (clr==null)
                 {
-                    Color col = Color.FromArgb(186,227,186);  
-                    iColor = ColorTranslator.ToWin32(col);
+                    iColor = ColorTranslator.ToWin32(Color.FromArgb(186,227,186));
                 }
                 else
                 {
-                    Color color1 = clr.Value;
-                    iColor = ColorTranslator.ToWin32(color1);
+                    iColor = ColorTranslator.ToWin32(clr.Value);
                 }
                 bodyName = currentBodyMaster.Name;
 
@@ -688,8 +684,7 @@ namespace Velritix.Ixrinor
             // tag the actual edge with the matching nurbs.  Since we are only 
             // interested in closed bodies, assume that each edge will have a 
             // match from each direction and is not required to be done for each face
-            DocObject docObject = designEdge as DocObject;
-            docObject.SetTextAttribute("Ixrinor", "c_" + curveCounter);
+            designEdge.SetTextAttribute("Ixrinor", "c_" + curveCounter);
 
             curveCounter++;
         }
@@ -718,38 +713,32 @@ namespace Velritix.Ixrinor
             else if (IfType<NurbsSurface>(surface))
             {
                 NurbsSurface nurbsSurface = surface as NurbsSurface;
-                if (nurbsSurface != null)
-                    DumpNurbsSurface(nurbsSurface);
+                DumpNurbsSurface(nurbsSurface);
             }
             else if (IfType<Sphere>(surface))
             {
                 Sphere sphere = surface as Sphere;
-                if (sphere!=null)
-                    DumpSphere(sphere);
+                DumpSphere(sphere);
             }
             else if (IfType<Cylinder>(surface))
             {
                 Cylinder cylinder = surface as Cylinder;
-                if (cylinder!=null)
-                    DumpCylinder(cylinder);
+                DumpCylinder(cylinder);
             }
             else if (IfType<Cone>(surface))
             {
                 Cone cone = surface as Cone;
-                if (cone!=null)
-                    DumpCone(cone);
+                DumpCone(cone);
             }
             else if (IfType<Torus>(surface))
             {
                 Torus torus = surface as Torus;
-                if (torus!=null)
-                    DumpTorus(torus);
+                DumpTorus(torus);
             }
             else if (IfType<Plane>(surface))
             {
                 Plane plane = surface as Plane;
-                if (plane!=null)
-                    DumpPlane(plane);
+                DumpPlane(plane);
             }
             else
             {
@@ -760,8 +749,7 @@ namespace Velritix.Ixrinor
             // tag the actual face with the matching nurbs.  Since we are only 
             // interested in closed bodies, assume that each face will have a 
             // match from each direction and is not required to be done for each face
-            DocObject docObject = designFace as DocObject;
-            docObject.SetTextAttribute("Ixrinor", "s_" + surfaceCounter);
+            designFace.SetTextAttribute("Ixrinor", "s_" + surfaceCounter);
 
             surfaceCounter++;
         }
@@ -771,8 +759,7 @@ namespace Velritix.Ixrinor
             string edgeName;
 
             DesignEdge designEdge = currentBodyMaster.GetDesignEdge(fin.Edge);
-            DocObject docObject = designEdge as DocObject;
-            docObject.TryGetTextAttribute("Ixrinor", out edgeName);
+            designEdge.TryGetTextAttribute("Ixrinor", out edgeName);
 
             bool rev = fin.IsReversed ^ fin.Edge.IsReversed;
             if (isFaceReverse)
@@ -971,7 +958,7 @@ namespace Velritix.Ixrinor
             {
                 DesignFace designFace = currentBodyMaster.GetDesignFace(face);
                 string faceName;
-                (designFace as DocObject).TryGetTextAttribute("Ixrinor", out faceName);
+                designFace.TryGetTextAttribute("Ixrinor", out faceName);
                 bool forward = !face.IsReversed;
                 writeCoface(faceName, forward);
             }

@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Win32;
 using System.IO;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
