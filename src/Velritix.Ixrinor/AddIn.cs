@@ -212,15 +212,15 @@ namespace Velritix.Ixrinor
 
         private static void OpenFile_Executing(object sender, EventArgs e)
         {
-            string tempFile = Path.GetTempPath() + "\\sc_file.txt";
-            TextReader objReader = new StreamReader(tempFile);
+            string scFile = Path.GetTempPath() + "\\sc_file.txt";
+            TextReader objReader = new StreamReader(scFile);
 
             if (objReader != null)
             {
-                String computedString = objReader.ReadLine();
+                String documentPath = objReader.ReadLine();
                 objReader.Close();
 
-                ICollection<Window> windows = Document.Open(computedString, false);
+                ICollection<Window> windows = Document.Open(documentPath, false);
                 foreach (Window win in windows)
                 {
                     while (!win.Document.IsComplete)
@@ -272,9 +272,9 @@ namespace Velritix.Ixrinor
             ExecuteWindowsFormsCode(delegate
                {
                     string tempFile = Path.GetTempFileName();
-                    string tempFile1 = Path.GetTempPath()+"\\sc_file.txt";
+                    string scFile = Path.GetTempPath()+"\\sc_file.txt";
 
-                    TextWriter objWriter = new StreamWriter(tempFile1);
+                    TextWriter objWriter = new StreamWriter(scFile);
 
                     if (objWriter == null) return;
                     objWriter.WriteLine(tempFile);
@@ -293,11 +293,11 @@ namespace Velritix.Ixrinor
                     bool success = Export(tempFile);
                     if (!success) return;
 
-                    int build = FindWindow("QWidget", "Ixrinor");
-                    if (build != 0)
+                    int ixrinorWindow = FindWindow("QWidget", "Ixrinor");
+                    if (ixrinorWindow != 0)
                     {
-                        SetFocus(build);
-                        PostMessage(build, WM_USER, 0, 0);
+                        SetFocus(ixrinorWindow);
+                        PostMessage(ixrinorWindow, WM_USER, 0, 0);
                     }
             });
         }
@@ -445,10 +445,10 @@ namespace Velritix.Ixrinor
                 if (familyHashtable.ContainsKey(bodyName))
                 {
                      
-                    int jj = int.Parse(familyHashtable[bodyName].ToString());
+                    int count = (int)familyHashtable[bodyName];
                     familyHashtable.Remove(bodyName);
-                    familyHashtable.Add(bodyName, jj + 1);
-                    bodyName += "_" + jj;
+                    familyHashtable.Add(bodyName, count + 1);
+                    bodyName += "_" + count;
                 }
                 else
                     familyHashtable.Add(bodyName, 1);

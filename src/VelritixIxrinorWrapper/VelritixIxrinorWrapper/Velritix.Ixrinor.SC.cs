@@ -45,8 +45,8 @@ namespace Velritix.Ixrinor
             RunSC();
 
             // Write the path/to/dmp file to a text file in Windows Temp directory
-            string tmpfile = Path.GetTempPath() + "\\sc_file.txt";
-            TextWriter tw = new StreamWriter(tmpfile);
+            string scFile = Path.GetTempPath() + "\\sc_file.txt";
+            TextWriter tw = new StreamWriter(scFile);
             tw.WriteLine(file);
             tw.Close();
 
